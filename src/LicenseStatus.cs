@@ -1,0 +1,8 @@
+namespace MelveVo.Plugin.Tax.CaliforniaTax;
+
+public enum LicenseStatus
+{
+    NoSerialNumber,
+    Valid,
+    Invalid
+}
