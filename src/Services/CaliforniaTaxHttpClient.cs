@@ -25,7 +25,7 @@ public class CaliforniaTaxHttpClient
     public CaliforniaTaxHttpClient(HttpClient client, CaliforniaTaxSettings pluginSettings)
     {
         //prepare URL
-        _url = "https://gateway.taxcloud.io/api/v1/tax";
+        _url = Environment.GetEnvironmentVariable("CALIFORNIA_TAX_API_URL") ?? "https://gateway.taxcloud.io/api/v1/tax";
 
         //configure client
         client.BaseAddress = new Uri(_url);
