@@ -6,13 +6,11 @@ using Xunit;
 
 namespace MelveVo.Plugin.Tax.CaliforniaTax.Tests;
 
-public class InstallTests : IClassFixture<PluginHost>
+/// <summary>Each test on a host of its own: install, update and uninstall act on the host that started last</summary>
+public class InstallTests
 {
     private const string DisplayNameKey = "Admin.MelveVo.Plugin.Tax.CaliforniaTax.Settings.DefaultTaxRate";
     private const string AddressErrorKey = "MelveVo.Plugin.Tax.CaliforniaTax.AddressError";
-    private readonly PluginHost _host;
-
-    public InstallTests(PluginHost host) => _host = host;
 
     private static async Task<dynamic> LoadPluginSettingsAsync(PluginHost host, BasePlugin plugin) =>
         await host.Resolve<ISettingService>().LoadSettingAsync(plugin.GetType().Assembly.GetType("MelveVo.Plugin.Tax.CaliforniaTax.CaliforniaTaxSettings")!);
@@ -23,12 +21,13 @@ public class InstallTests : IClassFixture<PluginHost>
     [Fact]
     public async Task Install_SavesDefaultSettingsAndAddsLocaleResources()
     {
-        var settings = await LoadPluginSettingsAsync(_host, Plugin(_host));
+        using var host = new PluginHost();
+        var settings = await LoadPluginSettingsAsync(host, Plugin(host));
         Assert.Equal(11.25m, (decimal)settings.DefaultTaxRate);
         Assert.Equal(10.5m, (decimal)settings.ServiceDownTaxRate);
         Assert.Equal(10, (int)settings.ClientTimeout);
 
-        var localizationService = _host.Resolve<ILocalizationService>();
+        var localizationService = host.Resolve<ILocalizationService>();
         Assert.Equal("Default tax rate", await localizationService.GetResourceAsync(DisplayNameKey));
         Assert.NotEqual(AddressErrorKey, await localizationService.GetResourceAsync(AddressErrorKey));
     }
@@ -36,10 +35,11 @@ public class InstallTests : IClassFixture<PluginHost>
     [Fact]
     public async Task Update_AddsTheResourcesAgain()
     {
-        var localizationService = _host.Resolve<ILocalizationService>();
+        using var host = new PluginHost();
+        var localizationService = host.Resolve<ILocalizationService>();
         await localizationService.DeleteLocaleResourcesAsync(DisplayNameKey);
 
-        await Plugin(_host).UpdateAsync("1.0.0", "1.0.1");
+        await Plugin(host).UpdateAsync("1.0.0", "1.0.1");
 
         Assert.Equal("Default tax rate", await localizationService.GetResourceAsync(DisplayNameKey));
     }
