@@ -65,9 +65,10 @@ app.MapPost("/checkout/taxtotal", async (HttpContext context, Cart cart) =>
     services.GetRequiredService<PaymentService>().AdditionalFees[cart.PaymentMethod ?? string.Empty] = cart.PaymentFee;
 
     var items = cart.Items.Select(item => new ShoppingCartItem { Customer = customer, UnitPrice = item.Price, Quantity = item.Quantity }).ToList();
+    var taxProvider = services.GetRequiredService<ITaxProvider>();
     var results = new List<TaxTotalResult>();
     foreach (var useFee in cart.UseFee)
-        results.Add(await services.GetRequiredService<ITaxProvider>().GetTaxTotalAsync(new TaxTotalRequest
+        results.Add(await taxProvider.GetTaxTotalAsync(new TaxTotalRequest
         {
             ShoppingCart = items,
             Customer = customer,
