@@ -119,7 +119,7 @@ namespace MelveVo.Plugin.Tax.CaliforniaTax
             var ctx = _httpContextAccessor.HttpContext;
             if (ctx != null &&
                 ctx.Items.TryGetValue("CaliforniaTaxRateSales", out var fromCtx) &&
-                fromCtx is (TaxTotalResult cached, decimal taxPaymentMethodFee))
+                fromCtx is (TaxTotalResult cached, decimal taxPaymentMethodFee, decimal taxPaymentMethodFeeRate))
             {
                 var cachedResult = cached;
 
@@ -132,9 +132,14 @@ namespace MelveVo.Plugin.Tax.CaliforniaTax
                     if (sbLog != null)
                         await LogMessageAsync(sbLog.ToString());
 
+                    var taxRatesExclFee = new SortedDictionary<decimal, decimal>(cachedResult.TaxRates);
+                    if (taxPaymentMethodFeeRate > 0 && taxPaymentMethodFee > 0)
+                        taxRatesExclFee[taxPaymentMethodFeeRate] -= taxPaymentMethodFee;
+
                     return new TaxTotalResult
                     {
-                        TaxTotal = cachedResult.TaxTotal - taxPaymentMethodFee
+                        TaxTotal = cachedResult.TaxTotal - taxPaymentMethodFee,
+                        TaxRates = taxRatesExclFee
                     };
                 }
 
@@ -208,7 +213,7 @@ namespace MelveVo.Plugin.Tax.CaliforniaTax
 
             taxTotal += shippingTax;
 
-            decimal paymentTax = 0;
+            decimal paymentTax = 0, paymentTaxRate = 0;
             if (taxTotalRequest.UsePaymentMethodAdditionalFee &&
                 _taxSettings.PaymentMethodAdditionalFeeIsTaxable)
             {
@@ -221,7 +226,7 @@ namespace MelveVo.Plugin.Tax.CaliforniaTax
                 var (paymentMethodAdditionalFeeExclTax, _) =
                     await _taxService.GetPaymentMethodAdditionalFeeAsync(paymentMethodAdditionalFee, false, taxTotalRequest.Customer);
 
-                var (paymentMethodAdditionalFeeInclTax, paymentTaxRate) =
+                (var paymentMethodAdditionalFeeInclTax, paymentTaxRate) =
                     await _taxService.GetPaymentMethodAdditionalFeeAsync(paymentMethodAdditionalFee, true, taxTotalRequest.Customer);
 
                 paymentTax = paymentMethodAdditionalFeeInclTax - paymentMethodAdditionalFeeExclTax;
@@ -255,7 +260,8 @@ namespace MelveVo.Plugin.Tax.CaliforniaTax
                 TaxRates = taxRates
             };
 
-            ctx?.Items.TryAdd("CaliforniaTaxRateSales", (result, paymentTax));
+            if (taxTotalRequest.UsePaymentMethodAdditionalFee || !_taxSettings.PaymentMethodAdditionalFeeIsTaxable)
+                ctx?.Items.TryAdd("CaliforniaTaxRateSales", (result, paymentTax, paymentTaxRate));
 
             if (sbLog != null)
                 await LogMessageAsync(sbLog.ToString());

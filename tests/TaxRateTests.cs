@@ -21,8 +21,8 @@ public class TaxRateTests : IClassFixture<PluginHost>
         AssertRateAsync("country=US&state=CA&city=Los Angeles&zip=90012&street=200 N Spring St", 9.75m, "Los Angeles");
 
     [Theory]
-    [InlineData("country=US&state=CA&city=East Los Angeles&zip=90022&street=1 Main St", 9.5, "East Los Angeles 90022")]
-    [InlineData("country=US&state=CA&city=Chinatown&zip=90012&street=1 Main St", 9.75, "Chinatown 90012")]
+    [InlineData("country=US&state=CA&city=East Los Angeles&zip=90022&street=1 Main St", 9.5, "East Los Angeles")]
+    [InlineData("country=US&state=CA&city=Chinatown&zip=90012&street=1 Main St", 9.75, "Chinatown")]
     [InlineData("country=US&state=CA&city=Sacramento&zip=95814", 8.75, "Sacramento")]
     [InlineData("country=US&state=CA&city=San Diego&zip=99999", 7.75, "San Diego")]
     [InlineData("country=US&state=CA&city=Nowhere&zip=99999&street=1 Main St", 11.25, "Invalid Address")]
@@ -45,7 +45,7 @@ public class TaxRateTests : IClassFixture<PluginHost>
         try
         {
             Environment.SetEnvironmentVariable("CALIFORNIA_TAX_API_URL", PluginHost.OutageGatewayUrl);
-            await AssertRateAsync("country=US&state=CA&city=Los Angeles&zip=90012&street=2 Outage St", 10.5m, "Service Down");
+            await AssertRateAsync("country=US&state=CA&city=Los Angeles&zip=90012&street=2 Outage St", 11.25m, "Service Unavailable");
             Environment.SetEnvironmentVariable("CALIFORNIA_TAX_API_URL", PluginHost.StoppedGatewayUrl);
             await AssertRateAsync("country=US&state=CA&city=Los Angeles&zip=90012&street=3 Stopped St", 11.25m, "Service Unavailable");
         }

@@ -30,12 +30,14 @@ public class TaxTotalTests : IClassFixture<PluginHost>
     }
 
     [Fact]
-    public async Task AskedAgainInTheSameRequestWithoutTheFee_LeavesOutTheFeeTax()
+    public async Task AskedAgainInTheSameRequest_AddsOrLeavesOutTheFeeTax()
     {
         var results = await _host.PostJsonAsync("/checkout/taxtotal", Cart("CA", true, false));
         var withoutFee = (await _host.PostJsonAsync("/checkout/taxtotal", Cart("CA", false)))[0];
+        var withFeeAfter = (await _host.PostJsonAsync("/checkout/taxtotal", Cart("CA", false, true)))[1];
 
         Assert.Equal(5.85m - 0.4875m, results[1].GetProperty("taxTotal").GetDecimal());
         Assert.Equal(5.85m - 0.4875m, withoutFee.GetProperty("taxTotal").GetDecimal());
+        Assert.Equal(5.85m, withFeeAfter.GetProperty("taxTotal").GetDecimal());
     }
 }

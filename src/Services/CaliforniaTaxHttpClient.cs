@@ -45,6 +45,7 @@ public class CaliforniaTaxHttpClient
         {
             //get response from HttpClient
             var response = await _httpClient.GetAsync(requestString);
+            response.EnsureSuccessStatusCode();
             return JObject.Parse(await response.Content.ReadAsStringAsync());
         }
         catch (HttpRequestException exception)

@@ -166,7 +166,7 @@ namespace MelveVo.Plugin.Tax.CaliforniaTax.Services
                     var parts = matchAddress.Split(',');
                     if (parts.Length >= 2)
                     {
-                        cityFromApi = parts[parts.Length - 2].Trim();
+                        cityFromApi = parts[parts.Length - 2].Trim().TrimEnd("0123456789-".ToCharArray()).Trim();
                         debug.AppendLine($"CDTFA matched city: {cityFromApi}");
                     }
                 }
