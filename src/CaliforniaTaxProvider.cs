@@ -154,7 +154,7 @@ namespace MelveVo.Plugin.Tax.CaliforniaTax
             var taxRates = new SortedDictionary<decimal, decimal>();
             decimal taxTotal = 0;
 
-            var (_, _, _, subtotalTax, responseSubtotal) =
+            var (_, _, _, subtotalTax, subtotalTaxRates) =
                 await _orderTotalCalculationService.GetShoppingCartSubTotalAsync(taxTotalRequest.ShoppingCart, false);
 
             decimal shoppingCartSubTotalTaxTotal = subtotalTax;
@@ -164,19 +164,19 @@ namespace MelveVo.Plugin.Tax.CaliforniaTax
             sbLog?.AppendLine("[Items SubTotal]");
 
             decimal itemsTaxTotal = 0;
-            foreach (var (taxRateToKey, taxAmountToValue) in responseSubtotal)
+            foreach (var (taxRate, taxAmount) in subtotalTaxRates)
             {
-                itemsTaxTotal += taxAmountToValue;
+                itemsTaxTotal += taxAmount;
 
-                sbLog?.AppendLine($"  TaxRate: {taxRateToKey} → Tax: {taxAmountToValue} → Tax: {taxAmountToValue}");
+                sbLog?.AppendLine($"  TaxRate: {taxRate} → Tax: {taxAmount} → Tax: {taxAmount}");
 
-                if (taxRateToKey <= 0 || taxAmountToValue <= 0)
+                if (taxRate <= 0 || taxAmount <= 0)
                     continue;
 
-                if (!taxRates.TryGetValue(taxRateToKey, out decimal taxValue))
-                    taxRates.Add(taxRateToKey, taxAmountToValue);
+                if (!taxRates.TryGetValue(taxRate, out decimal taxValue))
+                    taxRates.Add(taxRate, taxAmount);
                 else
-                    taxRates[taxRateToKey] = taxValue + taxAmountToValue;
+                    taxRates[taxRate] = taxValue + taxAmount;
             }
 
             taxTotal += itemsTaxTotal;
@@ -186,27 +186,27 @@ namespace MelveVo.Plugin.Tax.CaliforniaTax
             decimal shippingTax = 0;
             if (_taxSettings.ShippingIsTaxable)
             {
-                var (shippingTotalInclTax, _, _) =
+                var (shippingTotalExclTax, _, _) =
                     await _orderTotalCalculationService.GetShoppingCartShippingTotalAsync(taxTotalRequest.ShoppingCart, false);
 
-                var (shippingTotalTaxTotal, chargeAmountTaxRate, _) =
+                var (shippingTotalInclTax, shippingTaxRate, _) =
                     await _orderTotalCalculationService.GetShoppingCartShippingTotalAsync(taxTotalRequest.ShoppingCart, true);
 
-                if (shippingTotalInclTax.HasValue && shippingTotalTaxTotal.HasValue)
+                if (shippingTotalExclTax.HasValue && shippingTotalInclTax.HasValue)
                 {
-                    shippingTax = shippingTotalTaxTotal.Value - shippingTotalInclTax.Value;
+                    shippingTax = shippingTotalInclTax.Value - shippingTotalExclTax.Value;
 
                     if (shippingTax < 0)
                         shippingTax = 0;
 
                     sbLog?.AppendLine($"[SHIPPING TAX] {shippingTax}");
 
-                    if (chargeAmountTaxRate > 0 && shippingTax > 0)
+                    if (shippingTaxRate > 0 && shippingTax > 0)
                     {
-                        if (!taxRates.TryGetValue(chargeAmountTaxRate, out decimal taxValue))
-                            taxRates.Add(chargeAmountTaxRate, shippingTax);
+                        if (!taxRates.TryGetValue(shippingTaxRate, out decimal taxValue))
+                            taxRates.Add(shippingTaxRate, shippingTax);
                         else
-                            taxRates[chargeAmountTaxRate] = taxValue + shippingTax;
+                            taxRates[shippingTaxRate] = taxValue + shippingTax;
                     }
                 }
             }
