@@ -119,10 +119,8 @@ namespace MelveVo.Plugin.Tax.CaliforniaTax
             var ctx = _httpContextAccessor.HttpContext;
             if (ctx != null &&
                 ctx.Items.TryGetValue("CaliforniaTaxRateSales", out var fromCtx) &&
-                fromCtx is (TaxTotalResult cached, decimal taxPaymentMethodFee, decimal taxPaymentMethodFeeRate))
+                fromCtx is (TaxTotalResult cachedResult, decimal taxPaymentMethodFee, decimal taxPaymentMethodFeeRate))
             {
-                var cachedResult = cached;
-
                 sbLog?.AppendLine($"[CACHE HIT] Tax already calculated = ${cachedResult.TaxTotal}");
 
                 if (!taxTotalRequest.UsePaymentMethodAdditionalFee)
@@ -157,9 +155,7 @@ namespace MelveVo.Plugin.Tax.CaliforniaTax
             var (_, _, _, subtotalTax, subtotalTaxRates) =
                 await _orderTotalCalculationService.GetShoppingCartSubTotalAsync(taxTotalRequest.ShoppingCart, false);
 
-            decimal shoppingCartSubTotalTaxTotal = subtotalTax;
-
-            sbLog?.AppendLine($"SubTotal Items = {taxTotalRequest.ShoppingCart.Count()} SubTotalTax  = {shoppingCartSubTotalTaxTotal}");
+            sbLog?.AppendLine($"SubTotal Items = {taxTotalRequest.ShoppingCart.Count()} SubTotalTax  = {subtotalTax}");
 
             sbLog?.AppendLine("[Items SubTotal]");
 
@@ -279,9 +275,9 @@ namespace MelveVo.Plugin.Tax.CaliforniaTax
             {
                 SerialNumber = "",
                 showDebugInfo = false,
-                DefaultTaxRate = (decimal)11.25,
+                DefaultTaxRate = 11.25m,
                 ServiceDownTaxRate = 10.5m,
-                ServiceUnavailableTaxRate = (decimal)11.25,
+                ServiceUnavailableTaxRate = 11.25m,
                 ServiceDownMessage = "Service Down",
                 ServiceUnavailableMessage = "Service Unavailable",
                 InvalidAddressMessage = "Invalid Address",
