@@ -102,11 +102,11 @@ namespace MelveVo.Plugin.Tax.CaliforniaTax.Services
             Domain.CaliforniaTaxRate taxRate, StringBuilder debug)
         {
             // Normalize city: lowercase, spaces to underscores
-            var tempCity = city.Trim().ToLower().Replace(" ", "_");
-            if (string.IsNullOrWhiteSpace(tempCity))
-                tempCity = "not_available";
+            var normalizedCity = city.Trim().ToLower().Replace(" ", "_");
+            if (string.IsNullOrWhiteSpace(normalizedCity))
+                normalizedCity = "not_available";
 
-            var getTaxApi = $"rates?address={Uri.EscapeDataString(address)}&city={Uri.EscapeDataString(tempCity)}&zip={Uri.EscapeDataString(zip)}";
+            var getTaxApi = $"rates?address={Uri.EscapeDataString(address)}&city={Uri.EscapeDataString(normalizedCity)}&zip={Uri.EscapeDataString(zip)}";
             if (_showDebugInfo) debug.AppendLine($"API URL: {getTaxApi}");
             var taxInfo = await _californiaTaxHttpClient.GetTaxRateAsync(getTaxApi);
             if (_showDebugInfo)
@@ -144,9 +144,9 @@ namespace MelveVo.Plugin.Tax.CaliforniaTax.Services
                 return;
             }
 
-            var status2 = (string)taxInfo[Resource.DataKey][Resource.Status];
+            var dataStatus = (string)taxInfo[Resource.DataKey][Resource.Status];
 
-            if (status2 != Resource.SuccessMultipleAddressFound && status2 != Resource.Success)
+            if (dataStatus != Resource.SuccessMultipleAddressFound && dataStatus != Resource.Success)
             {
                 debug.AppendLine(Resource.CDTFAStatusNotSuccessLog);
                 await LogDebugAsync(debug.ToString());
@@ -158,7 +158,7 @@ namespace MelveVo.Plugin.Tax.CaliforniaTax.Services
             // Handle SuccessMultipleAddressFound — address did not validate uniquely
             // Extract city from the comma-separated matchAddress (format: "STREET ADDRESS, CITY ZIP, STATE")
             string cityFromApi = null;
-            if (status2 == Resource.SuccessMultipleAddressFound && taxInfo[Resource.DataKey][Resource.MatchAddress] != null)
+            if (dataStatus == Resource.SuccessMultipleAddressFound && taxInfo[Resource.DataKey][Resource.MatchAddress] != null)
             {
                 var matchAddress = (string)taxInfo[Resource.DataKey][Resource.MatchAddress];
                 if (!string.IsNullOrWhiteSpace(matchAddress))
@@ -198,14 +198,14 @@ namespace MelveVo.Plugin.Tax.CaliforniaTax.Services
                     if (string.Equals((string)item[Resource.City]!, city, StringComparison.InvariantCultureIgnoreCase))
                     {
                         taxRate.TaxRate = 100 * (decimal)item[Resource.RateField]!;
-                        taxRate.Message = status2 == Resource.SuccessMultipleAddressFound && !string.IsNullOrWhiteSpace(cityFromApi) ? cityFromApi : (string)item[Resource.City]!;
+                        taxRate.Message = dataStatus == Resource.SuccessMultipleAddressFound && !string.IsNullOrWhiteSpace(cityFromApi) ? cityFromApi : (string)item[Resource.City]!;
                         debug.AppendLine($"TaxRate: {taxRate.TaxRate}");
                         debug.AppendLine($"Message: {taxRate.Message}");
                         await LogDebugAsync(debug.ToString());
                         return;
                     }
                 }
-                if (status2 == Resource.SuccessMultipleAddressFound)
+                if (dataStatus == Resource.SuccessMultipleAddressFound)
                 {
                     foreach (var item in rateInfo)
                     {
@@ -241,13 +241,13 @@ namespace MelveVo.Plugin.Tax.CaliforniaTax.Services
                 return;
             }
             taxRate.TaxRate = 100 * (decimal)rateInfo[0][Resource.RateField]!;
-            taxRate.Message = status2 == Resource.SuccessMultipleAddressFound && !string.IsNullOrWhiteSpace(cityFromApi) ? cityFromApi : (string)rateInfo[0][Resource.City]!;
+            taxRate.Message = dataStatus == Resource.SuccessMultipleAddressFound && !string.IsNullOrWhiteSpace(cityFromApi) ? cityFromApi : (string)rateInfo[0][Resource.City]!;
             foreach (var item in rateInfo)
             {
                 if (100 * (decimal)item[Resource.RateField]! > taxRate.TaxRate)
                 {
                     taxRate.TaxRate = 100 * (decimal)item[Resource.RateField]!;
-                    taxRate.Message = status2 == Resource.SuccessMultipleAddressFound && !string.IsNullOrWhiteSpace(cityFromApi) ? cityFromApi : (string)item[Resource.City]!;
+                    taxRate.Message = dataStatus == Resource.SuccessMultipleAddressFound && !string.IsNullOrWhiteSpace(cityFromApi) ? cityFromApi : (string)item[Resource.City]!;
                 }
             }
             debug.AppendLine($"TaxRate: {taxRate.TaxRate}");
@@ -329,11 +329,11 @@ namespace MelveVo.Plugin.Tax.CaliforniaTax.Services
             var hasStreetAddress = !string.IsNullOrWhiteSpace(rawAddress1);
             var address1 = hasStreetAddress ? rawAddress1.ToLower().Replace(" ", "_") : "";
 
-            var cashKey = _staticCacheManager.PrepareKeyForDefaultCache(
-                ModelCacheEventConsumer.TaxRatePreAddressV2_CacheKey,
+            var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(
+                ModelCacheEventConsumer.TaxRatePerAddressV2_CacheKey,
                 address.CountryId ?? 0, address.StateProvinceId ?? 0, zip, city, address1);
             var calledTheApi = false;
-            var cachedRate = await _staticCacheManager.GetAsync(cashKey, async () =>
+            var cachedRate = await _staticCacheManager.GetAsync(cacheKey, async () =>
             {
                 calledTheApi = true;
                 var debug = new StringBuilder();
@@ -454,8 +454,8 @@ namespace MelveVo.Plugin.Tax.CaliforniaTax.Services
             // into fallback rate for hours.
             if (calledTheApi && cachedRate != null && (!cachedRate.Success || cachedRate.IsFallback))
             {
-                cashKey.CacheTime = FallbackCacheMinutes;
-                await _staticCacheManager.SetAsync(cashKey, cachedRate);
+                cacheKey.CacheTime = FallbackCacheMinutes;
+                await _staticCacheManager.SetAsync(cacheKey, cachedRate);
             }
 
             return cachedRate;
